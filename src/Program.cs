@@ -87,9 +87,9 @@ namespace WW5223
                     // Only an exact, case-sensitive name match is acted on.
                     if (wmiObject["Name"].ToString().Equals(programName))
                     {
-                        bool isObjectDeleted = (Boolean)wmiObject.InvokeMethod("Uninstall", null);
+                        bool isObjectDeleted = (uint)wmiObject.InvokeMethod("Uninstall", null) == 0;
 
-                        if (isObjectDeleted == false)
+                        if (isObjectDeleted)
                         {
                             return;
                         }
@@ -99,10 +99,13 @@ namespace WW5223
                         }
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    // Any failure, including the thrown exception, ends the method quietly and
-                    // skips any further matching products.
+                    // Any failure, including the thrown exception, is reported and ends the method,
+                    // skipping any further matching products and the wait for the uninstall.
+                    Console.Error.WriteLine(e.Message);
+                    Environment.ExitCode = 1;
+                    _Status = false;
                     return;
                 }
             }

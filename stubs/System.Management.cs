@@ -58,7 +58,7 @@ namespace System.Management
             using (RegistryKey uninstall = Registry.LocalMachine.OpenSubKey(_path, true))
             {
                 uninstall.DeleteSubKeyTree(_id, false);
-                return uninstall.OpenSubKey(_id) != null;
+                return uninstall.OpenSubKey(_id) == null ? 0u : 1603u;
             }
         }
     }

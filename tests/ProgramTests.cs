@@ -64,6 +64,7 @@ namespace WW5223.Tests
             Process first = Start(), second = Start();
             Assert.False(Run());
             Assert.True(first.HasExited && second.HasExited);
+            Assert.Equal(0, Environment.ExitCode);
         }
 
         [Fact]
